@@ -200,6 +200,30 @@ public sealed partial class KonamiScc
     /// </summary>
     public void Render(float[][] channels, int count) => Render(channels, 0, count);
 
+    /// <summary>
+    /// Renders <paramref name="count"/> samples into <paramref name="channels"/> from
+    /// <paramref name="offset"/> on. Each channel steps through its 32 samples at
+    /// Clock / (32 × (Frequency + 1)) Hz, scaled by its volume, and is silent while keyed off or
+    /// muted; a full-volume channel peaks near the PSG's 8160.
+    /// </summary>
+    public void Render(float[][] channels, int offset, int count)
+    {
+        for (int channel = 0; channel < Channels; ++channel)
+        {
+            ref Channel state = ref _channels[channel];
+            float[] output = channels[channel];
+            // Wave samples advanced per output sample, in 16.16 fixed point.
+            uint step = (uint)(Clock * (1 << FreqBits) / ((state.Frequency + 1) * SampleRate));
+            bool audible = state.Key && state.Muted == 0;
+            for (int i = offset; i < offset + count; ++i)
+            {
+                state.Counter += step;
+                int sample = _wave[channel * 32 + (int)((state.Counter >> FreqBits) & 0x1f)];
+                output[i] = audible ? sample * state.Volume * 4 : 0f;
+            }
+        }
+    }
+
     // Per-channel state; Counter is 16.16 fixed point.
     private struct Channel
     {

@@ -93,7 +93,7 @@ public static class OpenMsxRomExtractor
             // A name from the profile takes precedence over the generated "id_NN", and the same
             // value is passed for both name arguments.
             string name = profile.Names.TryGetValue(id, out string? known) ? known : song;
-            SongEntry entry = VgmImporter.ImportFile(
+            MsxAudioSong entry = VgmImporter.ImportFile(
                 library, recording, profile.MusicIds.Contains(id), clips, log, name, name);
             entry.OriginalId = id;
         }

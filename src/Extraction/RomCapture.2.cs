@@ -48,7 +48,7 @@ public static class RomCapture
         if (!hooked)
             log?.Invoke("warning: no interrupt hook installed; the driver may never advance");
         // Reset after booting so the timed run below starts from a fresh capture.
-        machine.ResetCapture(keepDriverTime: false);
+        machine.ResetCapture(includeChipState: false);
 
         int framesPerSecond = machine.FramesPerSecond;
         // At least one frame, even for zero or negative Seconds. For example, 10 s at 60 frames
@@ -93,7 +93,7 @@ public static class RomCapture
 
         VgmFile vgm = machine.BuildVgm(
             Path.GetFileNameWithoutExtension(romPath),
-            durationSamples: frames * machine.SamplesPerFrame);
+            totalSamples: frames * machine.SamplesPerFrame);
 
         (double start, double length)? loop = null;
         // A loop already set on the VGM is kept. Otherwise a loop found by VgmLoopFinder is
@@ -115,7 +115,7 @@ public static class RomCapture
 
         int noteWrites = 0;
         foreach (VgmEvent e in vgm.Events)
-            if (e.Kind == VgmEventKind.GiAy ? e.P0 <= 5 : e.P1 is 1 or 3)
+            if (e.Kind == VgmEventKind.Psg ? e.P0 <= 5 : e.P1 is 1 or 3)
                 noteWrites++;
         // Always computed and returned, even when it is not logged.
         IReadOnlyList<string> diagnosis = machine.Diagnose();

@@ -1,5 +1,4 @@
 using Garmetix.MsxAudio.Vgm;
-using Z80dotNet;
 
 namespace Garmetix.MsxAudio.Extraction;
 

@@ -36,7 +36,7 @@ public static class RomSoundScan
         }
 
         byte[] rom = File.ReadAllBytes(RomFile.Resolve(options.RomPath));
-        RomMapper mapper = options.Mapper == RomMapper.Unknown ? RomInfo.Analyze(rom).Mapper : options.Mapper;
+        RomMapper mapper = options.Mapper == RomMapper.Auto ? RomInfo.Analyze(rom).Mapper : options.Mapper;
 
         ushort routine = (ushort)options.SoundCallAddress;
         int bank = options.SoundCallBank;

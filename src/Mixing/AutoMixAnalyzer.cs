@@ -3,9 +3,6 @@ using Garmetix.MsxAudio.Vgm;
 
 namespace Garmetix.MsxAudio.Mixing;
 
-/// <summary>Role detected per channel.</summary>
-public enum ChannelRole { Silent, Lead, Bass, Arpeggio, Harmony, Percussion }
-
 /// <summary>Per-channel mixing parameters (independent of source).</summary>
 public sealed class ChannelMix
 {
@@ -138,7 +135,7 @@ public static class AutoMixAnalyzer
             for (; index < events.Count && events[index].Sample == sample; index++)
             {
                 var ev = events[index];
-                if (ev.Kind == VgmEventKind.Ay)
+                if (ev.Kind == VgmEventKind.Psg)
                 {
                     if (ev.P0 < psg.Length) psg[ev.P0] = ev.P1;
                 }

@@ -112,7 +112,7 @@ public static class MsxSoundRenderer
                            EventInternalFrame(events[eventIndex].Sample, internalRate) <= chipInternal)
                     {
                         var e = events[eventIndex++];
-                        if (e.Kind == VgmEvent.KindPsg)
+                        if (e.Kind == VgmEventKind.Psg)
                         {
                             psg.Write(e.P0, e.P1);
                         }
@@ -265,7 +265,7 @@ public static class MsxSoundRenderer
         long lastNs = 0L;
         foreach (var e in vgm.Events)
         {
-            if (e.Kind == VgmEvent.KindPsg)
+            if (e.Kind == VgmEventKind.Psg)
             {
                 byte reg = e.P0;
                 if (reg == 7)

@@ -511,7 +511,7 @@ public sealed class MsxAudioEngine : IDisposable
         private void Apply(VgmEvent e)
         {
             // Every event that is not an AY write goes to the SCC with three parameters.
-            if (e.Kind == VgmEvent.EventKind.AyWrite)
+            if (e.Kind == VgmEventKind.Psg)
                 _psg.Write(e.P0, e.P1);
             else
                 _scc.Write(e.P0, e.P1, e.P2);

@@ -1,5 +1,3 @@
-using Z80dotNet;
-
 namespace Garmetix.MsxAudio.Vgm;
 
 /// <summary>
