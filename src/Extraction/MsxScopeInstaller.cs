@@ -335,6 +335,8 @@ public static class MsxScopeInstaller
 
     private static void ExtractTarGz(string archive, string folder)
     {
+        // Unlike the zip extraction, the tar one needs its folder to exist already.
+        Directory.CreateDirectory(folder);
         using FileStream source = File.OpenRead(archive);
         using GZipStream gzip = new GZipStream(source, CompressionMode.Decompress);
         TarFile.ExtractToDirectory(gzip, folder, overwriteFiles: true);

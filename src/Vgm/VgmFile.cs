@@ -86,8 +86,14 @@ public sealed class VgmFile
         int start = dataOffset != 0 ? 0x34 + (int)dataOffset : 0x40;
         List<VgmEvent> events = new(data.Length / 8);
         long sample = 0;
+        // The loop offset is relative to its own field at 0x1C; zero means the file has no loop.
+        uint loopOffset = ReadU32(data, 0x1C);
+        long loopByte = loopOffset != 0 ? 0x1C + (long)loopOffset : long.MaxValue;
+        long loopSample = -1;
         while (start < data.Length)
         {
+            // The loop starts at the position the stream has reached at the loop offset's byte.
+            if (loopSample < 0 && start >= loopByte) loopSample = sample;
             byte cmd = data[start];
             // 0x66 ends the stream, and any trailing bytes are ignored.
             if (cmd == 0x66) break;
@@ -126,6 +132,11 @@ public sealed class VgmFile
             }
         }
         VgmFile vgm = new(name, ayClock, totalSamples, events.ToArray());
+        if (loopSample >= 0)
+        {
+            vgm.LoopSample = loopSample;
+            vgm.LoopDuration = ReadU32(data, 0x20);
+        }
         // A zero total in the header is replaced by the time of the last wait.
         if (totalSamples <= 0 && events.Count > 0)
             vgm.TotalSamples = sample;

@@ -3,16 +3,21 @@ namespace Garmetix.MsxAudio.Vgm;
 public static class VgmWriter
 {
     /// <summary>
-    /// Events must be in ascending sample order; a backward step writes no wait.
+    /// Events must be in ascending sample order; a backward step writes no wait. A loop longer
+    /// than zero goes into the header, its offset pointing at the stream exactly at the loop's
+    /// start sample.
     /// </summary>
     public static byte[] Write(VgmFile vgm, int totalSamples = 0, double? loopStartSeconds = null, double? loopSeconds = null)
     {
         ArgumentNullException.ThrowIfNull(vgm);
         using MemoryStream stream = new();
         long previous = 0;
-        foreach (VgmEvent item in vgm.Events)
+        long loopSample = loopStartSeconds is { } loopStart && loopSeconds > 0 ? (long)Math.Round(loopStart * 44100.0) : -1;
+        long loopOffset = -1;
+
+        void WaitUntil(long sample)
         {
-            long delay = item.Sample - previous;
+            long delay = sample - previous;
             // Long gaps are split into 0x61 waits of at most 65535 samples, e.g. 70000 becomes
             // 65535 + 4465.
             while (delay > 0)
@@ -23,6 +28,21 @@ public static class VgmWriter
                 stream.WriteByte((byte)(samples >> 8 & 0xff));
                 delay -= samples;
             }
+            previous = sample;
+        }
+
+        // A wait that spans the loop's start is split there, so the loop offset lands on it.
+        void MarkLoop(long sample)
+        {
+            if (loopOffset >= 0 || loopSample < 0 || sample < loopSample) return;
+            WaitUntil(loopSample);
+            loopOffset = stream.Position;
+        }
+
+        foreach (VgmEvent item in vgm.Events)
+        {
+            MarkLoop(item.Sample);
+            WaitUntil(item.Sample);
             previous = item.Sample;
             // Every non-Psg event is written as 0xd2 with three operands.
             if (item.Kind == VgmEventKind.Psg)
@@ -39,6 +59,7 @@ public static class VgmWriter
                 stream.WriteByte(item.P2);
             }
         }
+        MarkLoop(long.MaxValue);
         stream.WriteByte(0x66);
         byte[] body = stream.ToArray();
         // The header is always 256 bytes. The stored offset of 204 is relative to 0x34, giving
@@ -49,6 +70,12 @@ public static class VgmWriter
         WriteU32(result, 8, 0x161);
         // The total comes from the argument, then the file's total, then the last event time.
         WriteU32(result, 24, (uint)(totalSamples > 0 ? totalSamples : (vgm.TotalSamples > 0 ? vgm.TotalSamples : previous)));
+        if (loopOffset >= 0)
+        {
+            // The loop offset is relative to its own field at 0x1C, like the data offset.
+            WriteU32(result, 0x1C, (uint)(256 + loopOffset - 0x1C));
+            WriteU32(result, 0x20, (uint)Math.Round(loopSeconds!.Value * 44100.0));
+        }
         WriteU32(result, 52, 256 - 52);
         WriteU32(result, 0x74, (uint)Math.Round(vgm.AyClock));
         Buffer.BlockCopy(body, 0, result, 256, body.Length);

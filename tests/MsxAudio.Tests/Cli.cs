@@ -14,8 +14,9 @@ internal static class Cli
     {
         string home = Directory.CreateTempSubdirectory("msxaudio-tests").FullName;
         Environment.SetEnvironmentVariable("MSXAUDIO_HOME", Path.Combine(home, "library"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        // The settings folders count only once they exist.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
     }
 
     /// <summary>A new empty folder for one test's files.</summary>
