@@ -1,0 +1,174 @@
+using Garmetix.MsxAudio.Chips;
+using Garmetix.MsxAudio.Export;
+using Garmetix.MsxAudio.Mixing;
+using Garmetix.MsxAudio.Playback;
+using Garmetix.MsxAudio.Songs;
+using Garmetix.MsxAudio.Vgm;
+
+namespace Garmetix.MsxAudio.Tests;
+
+/// <summary>The SCC, the reverb, the renderers and exporters, and the playback engine.</summary>
+public sealed class AudioTests
+{
+    /// <summary>An SCC channel 0 playing a square wave at full volume, frequency register 111.</summary>
+    private static KonamiScc SquareWave()
+    {
+        KonamiScc scc = new(1789772.5, 192000);
+        for (int i = 0; i < 32; i++)
+        {
+            scc.Write(0, i, i < 16 ? 127 : -128);
+        }
+
+        scc.Write(1, 0, 111);
+        scc.Write(2, 0, 15);
+        scc.Write(3, 0, 1);
+        return scc;
+    }
+
+    [Fact]
+    public void AnSccChannelPlaysItsWaveAtItsFrequencyAndVolume()
+    {
+        KonamiScc scc = SquareWave();
+        float[][] channels = [new float[192000], new float[192000], new float[192000], new float[192000], new float[192000]];
+
+        scc.Render(channels, 192000);
+
+        float[] output = channels[0];
+        int rises = Enumerable.Range(1, output.Length - 1).Count(i => output[i - 1] < 0 && output[i] > 0);
+        // Clock / (32 × (111 + 1)) is 499.4 Hz.
+        Assert.InRange(rises, 498, 501);
+        Assert.Equal(127 * 15 * 4, output.Max());
+        Assert.All(channels[1], sample => Assert.Equal(0f, sample));
+    }
+
+    [Fact]
+    public void AnSccChannelKeyedOffOrMutedIsSilent()
+    {
+        KonamiScc keyedOff = SquareWave();
+        keyedOff.Write(3, 0, 0);
+        KonamiScc muted = SquareWave();
+        muted.SetMute(0, true);
+        float[][] channels = [new float[1000], new float[1000], new float[1000], new float[1000], new float[1000]];
+
+        keyedOff.Render(channels, 500);
+        muted.Render(channels, 500, 500);
+
+        Assert.All(channels[0], sample => Assert.Equal(0f, sample));
+    }
+
+    [Fact]
+    public void TheReverbMixRunsFromDryToReverbAloneAndCarriesAcrossBlocks()
+    {
+        float[] Impulse()
+        {
+            float[] signal = new float[20000];
+            signal[0] = 1f;
+            return signal;
+        }
+
+        float[] dryLeft = Impulse(), dryRight = Impulse();
+        new StereoReverb(48000).Process(dryLeft, dryRight, 20000, 0f);
+        float[] wetLeft = Impulse(), wetRight = Impulse();
+        new StereoReverb(48000).Process(wetLeft, wetRight, 20000, 1f);
+        StereoReverb blocks = new(48000);
+        blocks.Process(Impulse(), Impulse(), 10000, 1f);
+        float[] secondLeft = new float[10000], secondRight = new float[10000];
+        blocks.Process(secondLeft, secondRight, 10000, 1f);
+
+        Assert.Equal(Impulse(), dryLeft);
+        Assert.Equal(0f, wetLeft[0]);
+        Assert.Contains(wetLeft[1000..], sample => Math.Abs(sample) > 1e-4f);
+        Assert.NotEqual(wetLeft, wetRight);
+        Assert.Equal(wetLeft[10000..], secondLeft);
+    }
+
+    [Fact]
+    public void AOneShotRendersUpToItsAudibleEndAndALoopAsHeadPlusPasses()
+    {
+        // Half a second of notes in a five-second file.
+        VgmFile clip = VgmFile.FromEvents(TestSongs.Tune(0.5).Events, 5 * 44100);
+        VgmFile song = TestSongs.Tune(12);
+        song.SetLoop(2, 5);
+
+        RenderedAudio once = AudioExporter.Render(clip, AudioProfile.Original);
+        RenderedAudio looped = AudioExporter.Render(song, AudioProfile.Remaster, loops: 2);
+
+        // The last note starts at 0.4 s; 0.6 s of release follows it.
+        Assert.Equal(1.0, once.Seconds, 2);
+        Assert.Equal(2 + 5 * 2, looped.Seconds, 2);
+        Assert.InRange(looped.Peak, 0.5f, 0.9f);
+        // The file ends in silence after the fade.
+        Assert.Equal(0, looped.Samples[^1]);
+    }
+
+    [Fact]
+    public void TheAutoMixRendersTheSongWithinFullScale()
+    {
+        RenderedAudio audio = MsxSoundRenderer.Render(TestSongs.Tune(3), AudioProfile.Auto);
+
+        Assert.Equal(3.0, audio.Seconds, 2);
+        Assert.InRange(audio.Peak, 0.01f, 0.95f);
+    }
+
+    [Fact]
+    public void TheWavHoldsTheAudioAndNormalisingReachesTheTarget()
+    {
+        RenderedAudio audio = MsxSoundRenderer.Render(TestSongs.Tune(4), AudioProfile.Stereo);
+
+        RenderedAudio normalised = LoudnessNormalizer.Normalize(audio, -20);
+        DecodedWav wav = WavDecoder.Decode(AudioExporter.ToWav(normalised));
+
+        Assert.Equal(-20, LoudnessMeter.IntegratedLufs(normalised), 0);
+        Assert.Equal((48000, 2, normalised.Samples.Length), (wav.SampleRate, wav.Channels, wav.Samples.Length));
+        Assert.Equal(normalised.Samples[100] / 32768f, wav.Samples[100], 4);
+    }
+
+    [Fact]
+    public void TheEngineLoopsASongAndEndsOneThatDoesNotLoop()
+    {
+        using MsxAudioLibrary library = new();
+        library.AddSong("loop", "Loop", TestSongs.Tune(2), true, 0.5, 1);
+        library.AddSong("once", "Once", TestSongs.Tune(0.5, name: "once"), false);
+        using MsxAudioEngine engine = new(library);
+        float[] buffer = new float[48000 * 2];
+
+        engine.PlaySong("loop");
+        for (int second = 0; second < 4; second++)
+        {
+            engine.Render(buffer, 48000);
+        }
+
+        Assert.True(engine.IsPlaying);
+        Assert.Contains(buffer, sample => Math.Abs(sample) > 0.01f);
+        engine.PlaySong("once");
+        for (int second = 0; second < 4; second++)
+        {
+            engine.Render(buffer, 48000);
+        }
+
+        Assert.False(engine.IsPlaying);
+        Assert.Throws<ArgumentException>(() => engine.PlaySong("missing"));
+    }
+
+    [Fact]
+    public void TheEngineMixesEffectsOverTheMusicAndDropsTheOldestPastItsVoices()
+    {
+        using MsxAudioLibrary library = new();
+        library.AddClip("a", "A", TestSongs.Tune(0.5, name: "a"));
+        library.AddClip("b", "B", TestSongs.Tune(0.5, cycle: 3, name: "b"));
+        using MsxAudioEngine engine = new(library) { MaxSampleVoices = 1 };
+        float[] both = new float[4800 * 2];
+        float[] alone = new float[4800 * 2];
+
+        engine.PlaySample("a", pan: -1f);
+        engine.PlaySample("b", pan: -1f);
+        engine.Render(both, 4800);
+        using MsxAudioEngine single = new(library);
+        single.PlaySample("b", pan: -1f);
+        single.Render(alone, 4800);
+
+        // Panned hard left: the right side stays silent, and only "b" is left playing.
+        Assert.All(both.Where((_, i) => i % 2 == 1), sample => Assert.Equal(0f, sample, 6));
+        Assert.Equal(alone, both);
+    }
+}
