@@ -179,7 +179,10 @@ public static class OpenMsxRomExtractor
             tcl.AppendLine("  } e");
             tcl.AppendLine($"  lg \"id {id}: $e\"");
             tcl.AppendLine($"  inject {profile.StopId}");
-            tcl.AppendLine($"  inject {id}");
+            // The id goes in once the stop has settled: injected at the same moment, the stop's
+            // call would resume at the sound entry with whatever A the id's call left.
+            double settle = profile.StopSettleFrames / profile.RefreshRate;
+            tcl.AppendLine($"  after time {settle.ToString("0.###", CultureInfo.InvariantCulture)} [list inject {id}]");
             tcl.AppendLine("}");
             tcl.AppendLine($"at {tEnd} {{ catch {{ vgm_rec stop }} }}");
             t0 += length + 1.0;

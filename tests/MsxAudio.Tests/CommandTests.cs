@@ -127,7 +127,9 @@ public sealed class CommandTests
             MsxAudioSong theme = Assert.Single(library.Songs);
             Assert.Equal(("Theme", 1), (theme.Name, theme.OriginalId));
             Assert.Contains(0x100, Periods(library.LoadVgm(theme)));
-            Assert.Equal(3, Assert.Single(library.Clips).OriginalId);
+            MsxAudioSong effect = Assert.Single(library.Clips);
+            Assert.Equal(3, effect.OriginalId);
+            Assert.Contains(0x290, Periods(library.LoadVgm(effect)));
             Assert.True(library.Manifest.Identity!.Complete);
         }
 

@@ -4,7 +4,7 @@ namespace Garmetix.MsxAudio.Tests;
 /// A 16 KB cartridge assembled here: its INIT installs an H.TIMI hook that plays the current
 /// sequence on PSG channel A through OUT (0xA0)/(0xA1), a note every six frames with its mixer
 /// and volume, then idles in
-/// a HALT loop. The sound routine takes the id in A, and keeps it there: 1 and 2 are looping
+/// a HALT loop. The sound routine takes the id in A: 1 and 2 are looping
 /// tunes of 48 notes (4.8 s), 3 to 8 are effects of six notes, and any other id stops. INIT starts
 /// tune 1; holding the trigger (space or joystick button A) switches to tune 2.
 /// </summary>
@@ -59,14 +59,14 @@ internal static class TestCartridge
         code.Emit(0x3E, 0x08, 0xD3, 0xA0, 0x3E, 0x0F, 0xD3, 0xA1, 0xC9); // volume A = 15; RET
         code.Org(SoundRoutine);
         code.Label("sound");
-        code.Emit(0xF5, 0xFE, 0x09, 0x38, 0x01, 0xAF);           // PUSH AF; CP 9; JR C,+1; XOR A
+        code.Emit(0xFE, 0x09, 0x38, 0x01, 0xAF);                 // CP 9; JR C,+1; XOR A
         code.Emit(0x32, 0x06, 0xE0);                             // LD (current),A
         code.Emit(0x87, 0x5F, 0x16, 0x00, 0x21); code.Word("table"); // DE = id × 2; LD HL,table
         code.Emit(0x19, 0x5E, 0x23, 0x56);                       // ADD HL,DE; LD E,(HL); INC HL; LD D,(HL)
         code.Emit(0xED, 0x53, 0x00, 0xE0, 0xED, 0x53, 0x02, 0xE0); // start = position = DE
         code.Emit(0x3E, 0x01, 0x32, 0x04, 0xE0);                 // countdown = 1
         code.Emit(0x7A, 0xB3, 0x3E, 0x0F, 0x20, 0x01, 0xAF, 0x47); // B = DE != 0 ? 15 : 0
-        code.Emit(0x3E, 0x08, 0xD3, 0xA0, 0x78, 0xD3, 0xA1, 0xF1, 0xC9); // volume A = B; POP AF; RET
+        code.Emit(0x3E, 0x08, 0xD3, 0xA0, 0x78, 0xD3, 0xA1, 0xC9); // volume A = B; RET
         code.Org(0x4200);
         code.Label("table");
         code.Emit(0x00, 0x00);
