@@ -115,7 +115,7 @@ public static class RomCapture
 
         int noteWrites = 0;
         foreach (VgmEvent e in vgm.Events)
-            if (e.Kind == VgmEventKind.Psg ? e.P0 <= 5 : e.P1 is 1 or 3)
+            if (e.Kind == VgmEventKind.Psg ? e.P0 <= 5 : e.P0 is 1 or 3)
                 noteWrites++;
         // Always computed and returned, even when it is not logged.
         IReadOnlyList<string> diagnosis = machine.Diagnose();

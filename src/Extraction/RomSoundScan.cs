@@ -446,8 +446,8 @@ public static class RomSoundScan
         double first = -1, last = -1;
         foreach (VgmEvent e in vgm.Events)
         {
-            // For non-PSG events, P1 of 1 or 3 is taken as a tone write.
-            if (e.Kind == VgmEventKind.Psg ? e.P0 <= 5 : e.P1 is 1 or 3)
+            // For SCC events, a frequency (P0 1) or key (P0 3) write is taken as a tone write.
+            if (e.Kind == VgmEventKind.Psg ? e.P0 <= 5 : e.P0 is 1 or 3)
             {
                 // Event positions are in samples at 44100 Hz, the VGM rate.
                 double second = e.Sample / 44100d;

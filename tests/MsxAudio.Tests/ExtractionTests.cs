@@ -37,6 +37,8 @@ public sealed class ExtractionTests
         RomCaptureResult result = RomCapture.Run(new RomCaptureOptions { RomPath = path, Seconds = 1 });
 
         Assert.Equal((RomMapper.KonamiScc, true), (result.Mapper, result.Scc));
+        // A frequency and a key write each frame.
+        Assert.Equal(120, result.NoteWrites);
         VgmEvent[] scc = result.Vgm.Events.Where(e => e.Kind == VgmEventKind.Scc).ToArray();
         Assert.Equal(60, scc.Count(e => e.P0 == 1 && e.P1 == 0));
         Assert.Contains(scc, e => (e.P0, e.P1, e.P2) == (2, 0, 15));
