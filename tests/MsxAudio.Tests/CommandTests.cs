@@ -185,7 +185,10 @@ public sealed class CommandTests
         (int code, string output) = Cli.Run("midi", package, "1", "-o", Path("theme.mid"));
 
         Assert.True(code == 0, output);
-        Assert.Equal("MThd"u8.ToArray(), File.ReadAllBytes(Path("theme.mid"))[..4]);
+        byte[] midi = File.ReadAllBytes(Path("theme.mid"));
+        Assert.Equal("MThd"u8.ToArray(), midi[..4]);
+        // The tempo track, then the track of the PSG channel that plays the notes.
+        Assert.Equal(2, midi[11]);
     }
 
     [Fact]
