@@ -188,7 +188,7 @@ public static class Program
             : RomExtractionProfiles.FindForRom(image)
               ?? throw new InvalidDataException("no built-in profile knows this ROM: write one with 'msxaudio profile' and pass it with --profile");
         string target = arguments.Option("-o") ?? MsxAudioPaths.PackagePath(profile.GameId!, profile.Variant!);
-        if (RomExtractionProfiles.IsCurrentPackage(target, profile, RomInfo.Analyze(image).Sha1))
+        if (RomExtractionProfiles.IsCurrentPackage(target, profile, ExtractionIdentity.Create(profile, image).RomSha1))
         {
             output.WriteLine($"{target} is already current");
             return 0;
