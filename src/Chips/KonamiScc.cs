@@ -203,8 +203,9 @@ public sealed partial class KonamiScc
     /// <summary>
     /// Renders <paramref name="count"/> samples into <paramref name="channels"/> from
     /// <paramref name="offset"/> on. Each channel steps through its 32 samples at
-    /// Clock / (32 × (Frequency + 1)) Hz, scaled by its volume, and is silent while keyed off or
-    /// muted; a full-volume channel peaks near the PSG's 8160.
+    /// Clock / (16 × (Frequency + 1)) Hz, scaled by its volume, and is silent while keyed off,
+    /// muted or at a period of 8 or less, as the chip is; a full-volume channel peaks near the
+    /// PSG's 8160.
     /// </summary>
     public void Render(float[][] channels, int offset, int count)
     {
@@ -213,8 +214,8 @@ public sealed partial class KonamiScc
             ref Channel state = ref _channels[channel];
             float[] output = channels[channel];
             // Wave samples advanced per output sample, in 16.16 fixed point.
-            uint step = (uint)(Clock * (1 << FreqBits) / ((state.Frequency + 1) * SampleRate));
-            bool audible = state.Key && state.Muted == 0;
+            uint step = (uint)(2 * Clock * (1 << FreqBits) / ((state.Frequency + 1) * SampleRate));
+            bool audible = state.Key && state.Muted == 0 && state.Frequency > 8;
             for (int i = offset; i < offset + count; ++i)
             {
                 state.Counter += step;

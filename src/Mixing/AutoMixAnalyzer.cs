@@ -176,12 +176,12 @@ public static class AutoMixAnalyzer
             return new State(volume > 0 && (tone || noise), volume, freq, tone, noise);
         }
         int i = channel - 3;
-        // For example, a value of 126 gives 1789772.5 / (32 × 127) ≈ 440 Hz. SCC channels are
+        // For example, a value of 253 gives 1789772.5 / (16 × 254) ≈ 440 Hz. SCC channels are
         // always tone and never noise, so they can never become Percussion.
         int reg = sccRegs[i * 2] | ((sccRegs[i * 2 + 1] & 0x0F) << 8);
         bool on = (sccEnable >> i & 1) != 0;
         int vol = sccVolume[i];
-        double f = SccClock / (32.0 * (reg + 1));
+        double f = SccClock / (16.0 * (reg + 1));
         return new State(vol > 0 && on, vol, f, true, false);
     }
 

@@ -10,7 +10,7 @@ namespace Garmetix.MsxAudio.Tests;
 /// <summary>The SCC, the reverb, the renderers and exporters, and the playback engine.</summary>
 public sealed class AudioTests
 {
-    /// <summary>An SCC channel 0 playing a square wave at full volume, frequency register 111.</summary>
+    /// <summary>An SCC channel 0 playing a square wave at volume 10, frequency register 111.</summary>
     private static KonamiScc SquareWave()
     {
         KonamiScc scc = new(1789772.5, 192000);
@@ -20,7 +20,7 @@ public sealed class AudioTests
         }
 
         scc.Write(1, 0, 111);
-        scc.Write(2, 0, 15);
+        scc.Write(2, 0, 10);
         scc.Write(3, 0, 1);
         return scc;
     }
@@ -35,25 +35,44 @@ public sealed class AudioTests
 
         float[] output = channels[0];
         int rises = Enumerable.Range(1, output.Length - 1).Count(i => output[i - 1] < 0 && output[i] > 0);
-        // Clock / (32 × (111 + 1)) is 499.4 Hz.
-        Assert.InRange(rises, 498, 501);
-        Assert.Equal(127 * 15 * 4, output.Max());
+        // Clock / (16 × (111 + 1)) is 998.8 Hz.
+        Assert.InRange(rises, 997, 1000);
+        Assert.Equal(127 * 10 * 4, output.Max());
         Assert.All(channels[1], sample => Assert.Equal(0f, sample));
     }
 
     [Fact]
-    public void AnSccChannelKeyedOffOrMutedIsSilent()
+    public void AnSccChannelKeyedOffMutedOrAtAPeriodOf8OrLessIsSilent()
     {
         KonamiScc keyedOff = SquareWave();
         keyedOff.Write(3, 0, 0);
         KonamiScc muted = SquareWave();
         muted.SetMute(0, true);
-        float[][] channels = [new float[1000], new float[1000], new float[1000], new float[1000], new float[1000]];
+        KonamiScc lowPeriod = SquareWave();
+        lowPeriod.Write(1, 0, 8);
+        float[][] channels = [new float[1500], new float[1500], new float[1500], new float[1500], new float[1500]];
 
         keyedOff.Render(channels, 500);
         muted.Render(channels, 500, 500);
+        lowPeriod.Render(channels, 1000, 500);
 
         Assert.All(channels[0], sample => Assert.Equal(0f, sample));
+    }
+
+    [Fact]
+    public void AnSccNoteTranscribesAtTheChipsPitch()
+    {
+        // Period 253 is A4 on the chip: 1789772.5 / (16 × 254) ≈ 440 Hz.
+        VgmFile song = VgmFile.FromEvents(
+            [new(0, VgmEventKind.Scc, 1, 0, 253), new(0, VgmEventKind.Scc, 2, 0, 15), new(0, VgmEventKind.Scc, 3, 0, 1),
+             new(22050, VgmEventKind.Scc, 3, 0, 0)],
+            44100);
+
+        byte[] midi = MidiExporter.Export(song, "A4");
+
+        // The track named "SCC 1" strikes A4 (69) on its channel 0.
+        byte[] track = midi[(midi.AsSpan().IndexOf("SCC 1"u8) + 5)..];
+        Assert.Contains(0x90_45_64, Enumerable.Range(0, track.Length - 2).Select(i => track[i] << 16 | track[i + 1] << 8 | track[i + 2]));
     }
 
     [Fact]
