@@ -9,10 +9,11 @@ public static class RomMapperNames
     /// <summary>
     /// The addresses whose stores switch each mapper's banks. A tie goes to the mapper listed
     /// first, the one with the fewest such addresses, whose stores are then all explained.
+    /// R-Type is left out: only its fixed last bank tells it from ASCII 16 KB, and the database
+    /// knows its one cartridge.
     /// </summary>
     private static readonly (RomMapper Mapper, int[] Addresses)[] SwitchAddresses =
     [
-        (RomMapper.RType, [0x7000]),
         (RomMapper.Ascii16, [0x6000, 0x7000]),
         (RomMapper.Konami, [0x6000, 0x8000, 0xA000]),
         (RomMapper.Ascii8, [0x6000, 0x6800, 0x7000, 0x7800]),
@@ -128,7 +129,7 @@ public static class RomMapperDatabase
             "ASCII8" => RomMapper.Ascii8,
             "ASCII16" => RomMapper.Ascii16,
             "R-TYPE" => RomMapper.RType,
-            "8KB" or "16KB" or "32KB" or "64KB" => RomMapper.Linear,
+            "64KB" => RomMapper.Linear,
             string plain when plain.StartsWith("PAGE") || plain.StartsWith("NORMAL") || plain.StartsWith("MIRRORED")
                 => RomMapper.Linear,
             _ => RomMapper.Auto,

@@ -84,7 +84,7 @@ public sealed class CartridgeTests
     [InlineData(RomMapper.Konami, 0x6000, 0x8000, 0xA000)]
     [InlineData(RomMapper.Ascii8, 0x6000, 0x6800, 0x7800)]
     [InlineData(RomMapper.Ascii16, 0x6000, 0x7000, 0x7000)]
-    [InlineData(RomMapper.RType, 0x7000, 0x7000, 0x7000)]
+    [InlineData(RomMapper.Ascii16, 0x7000, 0x7000, 0x7000)]
     public void AMegaRomIsTheMapperItsCodeSwitchesBanksFor(RomMapper expected, int first, int second, int third)
     {
         byte[] rom = new byte[0x20000];
@@ -112,6 +112,7 @@ public sealed class CartridgeTests
             <software><title>A</title><dump><megarom><type>KonamiSCC</type><hash>aa11</hash></megarom></dump></software>
             <software><title>B</title><dump><rom><hash>bb22</hash></rom></dump></software>
             <software><title>C</title><dump><megarom><type>Wizardry</type><hash>cc33</hash></megarom></dump></software>
+            <software><title>D</title><dump><megarom><type>16kB</type><hash>dd44</hash></megarom></dump></software>
             </softwaredb>
             """);
 
@@ -119,6 +120,7 @@ public sealed class CartridgeTests
         Assert.Equal(RomMapper.Linear, RomMapperDatabase.Lookup("bb22", database));
         Assert.Equal(RomMapper.Auto, RomMapperDatabase.Lookup("cc33", database));
         Assert.Equal(RomMapper.Auto, RomMapperDatabase.Lookup("dd44", database));
+        Assert.Equal(RomMapper.Auto, RomMapperDatabase.Lookup("ee55", database));
         Assert.Equal(RomMapper.Auto, RomMapperDatabase.Lookup("aa11", database + ".missing"));
     }
 }
