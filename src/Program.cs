@@ -66,7 +66,8 @@ public static class Program
             or FormatException or JsonException or InvalidOperationException or HttpRequestException
             or TimeoutException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
-            string where = error is FileNotFoundException { FileName: { } file } ? $": {file}" : string.Empty;
+            string where = error is FileNotFoundException { FileName: { } file } && !error.Message.Contains(file)
+                ? $": {file}" : string.Empty;
             return Fail(output, $"error: {error.Message}{where}");
         }
     }
@@ -283,7 +284,7 @@ public static class Program
         }
 
         string path = arguments.Option("-o") ?? OutputBeside(package, ".wav");
-        new AudioDevice(path, engine.SampleRate).Play(engine.Render, arguments.Number("--seconds", 10));
+        new AudioDevice(path, engine.SampleRate).Play(engine.Render, Math.Max(0, arguments.Number("--seconds", 10)));
         output.WriteLine($"wrote {path}");
         return 0;
     }

@@ -7,15 +7,6 @@ namespace Konamiman.Z80dotNet;
 /// </summary>
 public interface IMemory
 {
-    /// <summary>How many addresses the space holds.</summary>
-    int Size { get; }
-
     /// <summary>The byte at an address.</summary>
     byte this[int address] { get; set; }
-
-    /// <summary>Writes <paramref name="contents"/> from <paramref name="startIndex"/> on, at <paramref name="startAddress"/>.</summary>
-    void SetContents(int startAddress, byte[] contents, int startIndex = 0, int? length = null);
-
-    /// <summary>Reads <paramref name="length"/> bytes from <paramref name="startAddress"/>.</summary>
-    byte[] GetContents(int startAddress, int length);
 }

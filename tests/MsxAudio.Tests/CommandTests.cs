@@ -175,6 +175,7 @@ public sealed class CommandTests
         DecodedWav wav = WavDecoder.Decode(File.ReadAllBytes(Path("theme.wav")));
         // The head up to the loop's end, then two more passes of the loop.
         Assert.Equal(2 + 5 * 3, wav.Samples.Length / 2 / (double)wav.SampleRate, 2);
+        Assert.Equal($"error: Could not find file '{Path("none.vgm")}'.\n", Cli.Run("render", Path("none.vgm")).Output);
     }
 
     [Fact]
@@ -202,6 +203,8 @@ public sealed class CommandTests
         DecodedWav wav = WavDecoder.Decode(File.ReadAllBytes(Path("play.wav")));
         Assert.Equal(2 * 48000 * 2, wav.Samples.Length);
         Assert.Contains(wav.Samples, sample => Math.Abs(sample) > 0.01f);
+        // A negative length plays the least there is: nothing.
+        Assert.Equal(0, Cli.Run("play", package, "theme", "--seconds", "-1", "-o", Path("none.wav")).Code);
     }
 
     [Fact]
