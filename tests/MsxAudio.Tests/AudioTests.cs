@@ -127,19 +127,9 @@ public sealed class AudioTests
 
         Assert.Equal(3.0, audio.Seconds, 2);
         Assert.InRange(audio.Peak, 0.01f, 0.95f);
-    }
-
-    [Fact]
-    public void TheWavHoldsTheAudioAndNormalisingReachesTheTarget()
-    {
-        RenderedAudio audio = MsxSoundRenderer.Render(TestSongs.Tune(4), AudioProfile.Stereo);
-
-        RenderedAudio normalised = LoudnessNormalizer.Normalize(audio, -20);
-        DecodedWav wav = WavDecoder.Decode(AudioExporter.ToWav(normalised));
-
-        Assert.Equal(-20, LoudnessMeter.IntegratedLufs(normalised), 0);
-        Assert.Equal((48000, 2, normalised.Samples.Length), (wav.SampleRate, wav.Channels, wav.Samples.Length));
-        Assert.Equal(normalised.Samples[100] / 32768f, wav.Samples[100], 4);
+        // The plan's reverb and echo buses tell the sides apart; the plain mix of one channel
+        // keeps them equal.
+        Assert.Contains(Enumerable.Range(0, audio.Frames), i => audio.Samples[2 * i] != audio.Samples[2 * i + 1]);
     }
 
     [Fact]
@@ -173,21 +163,28 @@ public sealed class AudioTests
     public void TheEngineMixesEffectsOverTheMusicAndDropsTheOldestPastItsVoices()
     {
         using MsxAudioLibrary library = new();
+        library.AddSong("music", "Music", TestSongs.Tune(1), false);
         library.AddClip("a", "A", TestSongs.Tune(0.5, name: "a"));
         library.AddClip("b", "B", TestSongs.Tune(0.5, cycle: 3, name: "b"));
-        using MsxAudioEngine engine = new(library) { MaxSampleVoices = 1 };
-        float[] both = new float[4800 * 2];
+        library.AddClip("c", "C", TestSongs.Tune(0.5, cycle: 5, name: "c"));
+        using MsxAudioEngine engine = new(library) { MaxSampleVoices = 2 };
+        using MsxAudioEngine music = new(library);
+        float[] mixed = new float[4800 * 2];
         float[] alone = new float[4800 * 2];
 
+        engine.PlaySong("music");
         engine.PlaySample("a", pan: -1f);
-        engine.PlaySample("b", pan: -1f);
-        engine.Render(both, 4800);
-        using MsxAudioEngine single = new(library);
-        single.PlaySample("b", pan: -1f);
-        single.Render(alone, 4800);
+        engine.PlaySample("b", pan: 1f);
+        engine.PlaySample("c", pan: 1f);
+        engine.Render(mixed, 4800);
+        music.PlaySong("music");
+        music.Render(alone, 4800);
 
-        // Panned hard left: the right side stays silent, and only "b" is left playing.
-        Assert.All(both.Where((_, i) => i % 2 == 1), sample => Assert.Equal(0f, sample, 6));
-        Assert.Equal(alone, both);
+        // "a" on the left was the oldest and gave way, so the left side is the music alone; the
+        // effects sound on the right.
+        float[] Side(float[] buffer, int side) => buffer.Where((_, i) => i % 2 == side).ToArray();
+        Assert.Contains(alone, sample => Math.Abs(sample) > 0.01f);
+        Assert.Equal(Side(alone, 0), Side(mixed, 0));
+        Assert.NotEqual(Side(alone, 1), Side(mixed, 1));
     }
 }

@@ -190,6 +190,8 @@ public sealed class CommandTests
         Assert.Equal("MThd"u8.ToArray(), midi[..4]);
         // The tempo track, then the track of the PSG channel that plays the notes.
         Assert.Equal(2, midi[11]);
+        // Song 1 is the theme, whose loop the tempo track marks; clip 3 has none.
+        Assert.True(midi.AsSpan().IndexOf("loopStart"u8) > 0);
     }
 
     [Fact]
@@ -203,6 +205,9 @@ public sealed class CommandTests
         DecodedWav wav = WavDecoder.Decode(File.ReadAllBytes(Path("play.wav")));
         Assert.Equal(2 * 48000 * 2, wav.Samples.Length);
         Assert.Contains(wav.Samples, sample => Math.Abs(sample) > 0.01f);
+        // The clip is heard over the song: the song alone sounds otherwise.
+        Cli.Run("play", package, "theme", "--seconds", "2", "-o", Path("theme.wav"));
+        Assert.NotEqual(WavDecoder.Decode(File.ReadAllBytes(Path("theme.wav"))).Samples, wav.Samples);
         // A negative length plays the least there is: nothing.
         Assert.Equal(0, Cli.Run("play", package, "theme", "--seconds", "-1", "-o", Path("none.wav")).Code);
     }

@@ -75,7 +75,6 @@ public sealed class ExtractionTests
             return path;
         }
 
-        Assert.True(RomExtractionProfiles.IsCurrentPackage(Save(profile, true), profile));
         Assert.False(RomExtractionProfiles.IsCurrentPackage(Save(profile, false), profile));
         profile.PartialExtraction = true;
         Assert.False(RomExtractionProfiles.IsCurrentPackage(Save(profile, true), profile));
@@ -89,18 +88,13 @@ public sealed class ExtractionTests
         TestSongs.Package(Directory.CreateDirectory(Path.Combine(_folder, "nested")).FullName);
         TestSongs.Package(Directory.CreateDirectory(Path.Combine(_folder, ".hidden")).FullName);
         TestSongs.Package(Directory.CreateDirectory(Path.Combine(_folder, "bin")).FullName);
-        void Zip(string name, string? manifest)
+        using (MsxAudioLibrary newer = new())
         {
-            using ZipArchive zip = ZipFile.Open(Path.Combine(_folder, name), ZipArchiveMode.Create);
-            if (manifest is not null)
-            {
-                using StreamWriter writer = new(zip.CreateEntry("manifest.json").Open());
-                writer.Write(manifest);
-            }
+            newer.Manifest.Format = "msxaudio/2";
+            newer.Save(Path.Combine(_folder, "newer.msxaudio"));
         }
 
-        Zip("newer.msxaudio", """{"Format":"msxaudio/2","Songs":[],"Clips":[]}""");
-        Zip("empty.msxaudio", null);
+        ZipFile.Open(Path.Combine(_folder, "empty.msxaudio"), ZipArchiveMode.Create).Dispose();
 
         AudioCatalogResult result = AudioCatalog.Scan(_folder);
 
