@@ -347,7 +347,7 @@ public static class Program
             return VgmFile.Load(input);
         }
 
-        MsxAudioLibrary library = MsxAudioLibrary.Load(input);
+        using MsxAudioLibrary library = MsxAudioLibrary.Load(input);
         return library.LoadVgm(FindEntry(library, id ?? throw new ArgumentException("name the song or clip ID of the package")));
     }
 

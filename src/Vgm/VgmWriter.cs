@@ -28,7 +28,6 @@ public static class VgmWriter
                 stream.WriteByte((byte)(samples >> 8 & 0xff));
                 delay -= samples;
             }
-            previous = sample;
         }
 
         // A wait that spans the loop's start is split there, so the loop offset lands on it.
@@ -36,6 +35,7 @@ public static class VgmWriter
         {
             if (loopOffset >= 0 || loopSample < 0 || sample < loopSample) return;
             WaitUntil(loopSample);
+            previous = loopSample;
             loopOffset = stream.Position;
         }
 
