@@ -134,7 +134,8 @@ public static class MsxAudioPaths
 
     /// <summary>
     /// The config may contain comments and trailing commas. The first musicRoot or MusicRoot
-    /// property wins. A non-string or blank value, or a read or parse failure, yields null.
+    /// property wins. A non-string or blank value, a top level that is no object, or a read or
+    /// parse failure, yields null.
     /// </summary>
     private static string? ReadConfiguredRoot()
     {
@@ -156,7 +157,8 @@ public static class MsxAudioPaths
             }
         }
         catch (Exception error) when (
-            error is IOException or JsonException or UnauthorizedAccessException) { }
+            error is IOException or JsonException or UnauthorizedAccessException
+                or InvalidOperationException) { }
         return null;
     }
 

@@ -114,11 +114,19 @@ public static class VgmTranscriber
                 // one ends also merges.
                 if (!last.Drum && last.Midi == note.Midi && note.Start - last.End <= MergeGapSeconds)
                 {
+                    // A second part with no bend of its own at its start is in tune, so the first
+                    // part's bend is undone there.
+                    IReadOnlyList<(double Time, double Semitones)>? bend = note.Bend;
+                    if (last.Bend != null && (bend == null || bend[0].Time > note.Start))
+                    {
+                        bend = Join([(note.Start, 0d)], bend);
+                    }
+
                     output[^1] = last with
                     {
                         End = note.End,
                         Velocity = Math.Max(last.Velocity, note.Velocity),
-                        Bend = Join(last.Bend, note.Bend),
+                        Bend = Join(last.Bend, bend),
                         Volume = Join(last.Volume, note.Volume)
                     };
                     continue;

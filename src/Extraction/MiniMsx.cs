@@ -839,9 +839,9 @@ public sealed class MiniMsx
                 // The row wraps to the top after 24 rows, and nothing scrolls. Control codes below
                 // 32 other than 13 and 10 are ignored.
                 _textRow %= 24;
-                // The cursor position is stored zero-based.
-                _ram[0xF3DC] = (byte)_textColumn;
-                _ram[0xF3DD] = (byte)_textRow;
+                // The cursor position is stored zero-based, the row in CSRY and the column in CSRX.
+                _ram[0xF3DC] = (byte)_textRow;
+                _ram[0xF3DD] = (byte)_textColumn;
                 ReturnFromBios(registers);
                 return true;
             }
@@ -852,7 +852,7 @@ public sealed class MiniMsx
                 return true;
 
             case 0x0087: // CALATR
-                registers.HL = (short)(_vdpAttributeBase + registers.A * 8);
+                registers.HL = (short)(_vdpAttributeBase + registers.A * 4);
                 ReturnFromBios(registers);
                 return true;
 

@@ -103,7 +103,9 @@ public static class OpenMsxLocator
 
         if (Directory.Exists(InstallRoot))
         {
+            // A ".new" folder is an install still being unpacked, or one that was cut short.
             foreach (string dir in Directory.EnumerateDirectories(InstallRoot)
+                .Where(delegate(string f) { return !f.EndsWith(".new", StringComparison.Ordinal); })
                 .OrderByDescending(delegate(string f) { return f; }))
             {
                 yield return dir;

@@ -38,6 +38,8 @@ public static class OpenMsxRomExtractor
         Directory.CreateDirectory(vgmDir);
         Directory.CreateDirectory(dumpDir);
 
+        // Recordings an earlier run left in the folder are not this run's.
+        HashSet<string> earlier = [.. Directory.GetFiles(vgmDir, "*.vgm")];
         string script = Path.Combine(work, "extract.tcl");
         File.WriteAllText(script, BuildScript(options, vgmDir, dumpDir), Encoding.ASCII);
 
@@ -79,10 +81,11 @@ public static class OpenMsxRomExtractor
         Dictionary<string, string> clips = new();
         foreach (int id in profile.Ids)
         {
-            // The prefix matches the script's "id{id:00}", so id 7 looks for "id07*.vgm". If
-            // several match, the first in sorted order is used.
-            string? recording = Directory.GetFiles(vgmDir, $"id{id:00}*.vgm")
-                .OrderBy(f => f).FirstOrDefault();
+            // The prefix matches the script's "id{id:00}", and openMSX numbers the file with four
+            // digits, so id 7 looks for "id07????.vgm" and id 10 never takes id 100's. If several
+            // of this run match, the first in sorted order is used.
+            string? recording = Directory.GetFiles(vgmDir, $"id{id:00}????.vgm")
+                .Where(f => !earlier.Contains(f)).OrderBy(f => f).FirstOrDefault();
             if (recording is null)
             {
                 log?.Invoke($"id {id}: no VGM recorded");
@@ -142,11 +145,13 @@ public static class OpenMsxRomExtractor
             if (!string.IsNullOrEmpty(k.Type))
             {
                 // Each character gets its own time. For example, "RUN" at 10 s with a 0.2 s delay
-                // types at 10, 10.2 and 10.4.
+                // types at 10, 10.2 and 10.4. Any character but a letter or digit goes in as a
+                // Tcl \u escape, so a space, quote or bracket is typed rather than read as syntax.
                 for (int i = 0; i < k.Type.Length; i++)
                 {
                     double t = k.At + i * k.TypeDelay;
-                    tcl.AppendLine($"at {t.ToString("0.###", CultureInfo.InvariantCulture)} [list type {k.Type[i]}]");
+                    string character = char.IsAsciiLetterOrDigit(k.Type[i]) ? k.Type[i].ToString() : $"\\u{(int)k.Type[i]:X4}";
+                    tcl.AppendLine($"at {t.ToString("0.###", CultureInfo.InvariantCulture)} [list type {character}]");
                 }
             }
             else

@@ -100,9 +100,10 @@ public static class RomFile
         using var archive = ZipFile.OpenRead(path);
         ZipArchiveEntry entry = archive.GetEntry(entryName)
             ?? throw new InvalidDataException($"'{entryName}' disappeared from the archive");
-        // Extract beside the target, then move, so outPath only ever appears complete. Overwrite
-        // lets a racing call replace an identical copy.
-        string temp = outPath + ".tmp";
+        // Extract beside the target, then move, so outPath only ever appears complete. Each call
+        // writes a temporary file of its own, and overwrite lets a racing call replace an
+        // identical copy.
+        string temp = outPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         entry.ExtractToFile(temp, overwrite: true);
         File.Move(temp, outPath, overwrite: true);
         return outPath;

@@ -25,7 +25,7 @@ public sealed class AutoMixProcessor
     private readonly FirDecimator _mainDecimator;
     private readonly FirDecimator _delayDecimator;
     private readonly FirDecimator _reverbDecimator;
-    private readonly StereoReverb _reverb;
+    private StereoReverb _reverb;
     private readonly float[] _echoL;
     private readonly float[] _echoR;
     private int _echoIndexL;
@@ -152,6 +152,12 @@ public sealed class AutoMixProcessor
         _mainDecimator.Reset();
         _delayDecimator.Reset();
         _reverbDecimator.Reset();
+        // The reverb tail and the channels' filter history belong to the earlier audio too.
+        _reverb = new StereoReverb(_rate);
+        foreach (Biquad? filter in _highPass.Concat(_lowShelf).Concat(_highShelf))
+        {
+            filter?.Reset();
+        }
     }
 
     /// <summary>

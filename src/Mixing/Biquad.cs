@@ -86,6 +86,9 @@ public sealed class Biquad
         return filter;
     }
 
+    /// <summary>Clears the filter's history, so the next input starts from silence.</summary>
+    public void Reset() => _x1 = _x2 = _y1 = _y2 = 0;
+
     public double Process(double x)
     {
         double y = _b0 * x + _b1 * _x1 + _b2 * _x2 - _a1 * _y1 - _a2 * _y2;

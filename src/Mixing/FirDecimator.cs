@@ -71,9 +71,10 @@ public sealed class FirDecimator
 
         for (int index = 0; index < countOut; index++)
         {
-            // With factor 4 and 49 taps, output 0 covers work samples 24..72 and is centred on the
-            // first new input sample. Output lags input by _half input samples.
-            int center = historyLength + index * _factor - _half;
+            // With factor 4 and 49 taps, output 0 covers work samples 0..48 and ends on the first
+            // new input sample, so every tap falls on buffered input. Output lags input by _half
+            // input samples.
+            int center = historyLength + index * _factor - 2 * _half;
             float accumulatorL = 0f;
             float accumulatorR = 0f;
             for (int tap = 0; tap < _taps.Length; tap++)

@@ -8,8 +8,9 @@ namespace Garmetix.MsxAudio.Playback;
 
 /// <summary>
 /// Real-time playback of a package. The mix callback writes into the
-/// buffer supplied by the device and never blocks: decoders are pull
-/// based.
+/// buffer supplied by the device and never waits on a decoder: decoders
+/// are pull based. The voice list is locked only while it is read or
+/// changed.
 /// </summary>
 public sealed class MsxAudioEngine : IDisposable
 {
@@ -89,6 +90,7 @@ public sealed class MsxAudioEngine : IDisposable
         StopSample(id);
         // At the cap the oldest voice is evicted. Math.Max keeps room for at least one voice when
         // MaxSampleVoices is zero or negative.
+        lock (_voices)
         if (_voices.Count >= Math.Max(1, MaxSampleVoices))
             _voices.RemoveAt(0);
 
@@ -100,19 +102,23 @@ public sealed class MsxAudioEngine : IDisposable
             ? (int)Math.Round(clip.LoopStart * SampleRate) : -1;
         if (loopStart >= data.Length) loopStart = -1;
 
-        _voices.Add(new SampleVoice(id, data, volume, left, right, loopStart));
+        lock (_voices) _voices.Add(new SampleVoice(id, data, volume, left, right, loopStart));
     }
 
     /// <summary>Stops every voice of a sound effect.</summary>
     public void StopSample(string id)
     {
+        lock (_voices)
         for (int i = _voices.Count - 1; i >= 0; i--)
             if (string.Equals(_voices[i].Id, id, StringComparison.OrdinalIgnoreCase))
                 _voices.RemoveAt(i);
     }
 
     /// <summary>Stops every sound effect.</summary>
-    public void StopAllSamples() => _voices.Clear();
+    public void StopAllSamples()
+    {
+        lock (_voices) _voices.Clear();
+    }
 
     /// <summary>
     /// Renders <paramref name="frames"/> frames into an interleaved stereo
@@ -136,7 +142,8 @@ public sealed class MsxAudioEngine : IDisposable
         if (song != null && !song.Finished)
         {
             song.Render(destination, frames, MusicVolume * master);
-            if (song.Finished) _song = null;
+            // Only this stream is cleared: a song started meanwhile keeps playing.
+            if (song.Finished) Interlocked.CompareExchange(ref _song, null, song);
         }
 
         // Effects are mixed after the music, so the clamp at the end of RenderSamples covers the
@@ -155,7 +162,7 @@ public sealed class MsxAudioEngine : IDisposable
     public void Dispose()
     {
         _song = null;
-        _voices.Clear();
+        StopAllSamples();
         _sampleCache.Clear();
     }
 
@@ -164,6 +171,7 @@ public sealed class MsxAudioEngine : IDisposable
         float gain = SampleVolume * master;
 
         // Iterating backwards lets finished voices be removed without skipping the next one.
+        lock (_voices)
         for (int v = _voices.Count - 1; v >= 0; v--)
         {
             var voice = _voices[v];
@@ -211,7 +219,22 @@ public sealed class MsxAudioEngine : IDisposable
         {
             var raw = _library.ReadEntry(clip.Entry);
             if (raw == null) return null;
-            samples = WavDecoder.Decode(raw).ToMono();
+            var wav = WavDecoder.Decode(raw);
+            samples = wav.ToMono();
+            // A clip recorded at another rate is resampled to the output's, linearly, so it keeps
+            // its speed and pitch and its loop start falls where it should.
+            if (wav.SampleRate != SampleRate && wav.SampleRate > 0)
+            {
+                var source = samples;
+                samples = new float[(int)((long)source.Length * SampleRate / wav.SampleRate)];
+                for (int i = 0; i < samples.Length; i++)
+                {
+                    double at = (double)i * wav.SampleRate / SampleRate;
+                    int index = (int)at;
+                    float next = index + 1 < source.Length ? source[index + 1] : source[index];
+                    samples[i] = source[index] + (next - source[index]) * (float)(at - index);
+                }
+            }
         }
         else
         {

@@ -31,13 +31,18 @@ public static class WavDecoder
                 sampleRate = BitConverter.ToInt32(data, p + 12);
                 blockAlign = BitConverter.ToInt16(data, p + 20);
                 bits = BitConverter.ToInt16(data, p + 22);
+                // The extensible format (0xFFFE, read here as -2) names the real one in the first
+                // two bytes of its sub-format GUID, 24 bytes into the chunk.
+                if (format == -2 && size >= 26 && p + 34 <= data.Length)
+                    format = BitConverter.ToInt16(data, p + 32);
             }
             else if (id == "data")
             {
                 if (channels <= 0)
                     throw new InvalidDataException("invalid WAV (channel count).");
-                // Bit depths below 8 still read one byte per sample.
-                int bytesPerSample = Math.Max(1, bits / 8);
+                // A depth that is not a whole number of bytes is read in the bytes that hold it, so
+                // 12 bits take two and depths below 8 one.
+                int bytesPerSample = Math.Max(1, (bits + 7) / 8);
                 if (blockAlign <= 0) blockAlign = bytesPerSample * channels;
                 int available = data.Length - (p + 8);
                 // Declared sizes that are negative or run past the end are cut to the bytes

@@ -180,8 +180,9 @@ public sealed class MsxAudioLibrary : IDisposable
 
         // Null loop arguments make the writer drop any loop point the source carried.
         _entries[song.Entry] = VgmWriter.Write(vgm, 0, loop ? loopStart : null, loop ? loopSeconds : null);
-        // Caching the given instance lets LoadVgm skip re-parsing the bytes just written.
-        _loaded[song.Entry] = vgm;
+        // The loop written may differ from the given instance's, so LoadVgm parses the bytes just
+        // written, as it would after a save and reload.
+        _loaded.Remove(song.Entry);
         Manifest.Songs.Add(song);
         return song;
     }
@@ -231,7 +232,12 @@ public sealed class MsxAudioLibrary : IDisposable
     }
 
     /// <summary>Replaces the raw bytes of an entry already registered in the manifest.</summary>
-    public void AddEntry(string entry, byte[] data) => _entries[entry] = data;
+    public void AddEntry(string entry, byte[] data)
+    {
+        _entries[entry] = data;
+        // A VGM parsed from the old bytes is dropped, so LoadVgm reads the new ones.
+        _loaded.Remove(entry);
+    }
 
     /// <summary>Reads the raw bytes of an entry, or <c>null</c> when it does not exist.</summary>
     public byte[]? ReadEntry(string entry) => _entries.TryGetValue(entry, out var d) ? d : null;

@@ -119,6 +119,11 @@ public sealed class VgmFile
                 sample += cmd == 0x62 ? 735 : 882;
                 start++;
             }
+            else if (cmd == 0x67)
+            {
+                // A data block: 0x67 0x66, a type byte and a 32-bit size, then that many bytes.
+                start = (int)Math.Min(data.Length, start + 7L + ReadU32(data, start + 3));
+            }
             else if (cmd is >= 0x70 and <= 0x7f)
             {
                 // 0x7n waits n+1 samples, so 0x70 waits 1 and 0x7f waits 16.
@@ -155,6 +160,9 @@ public sealed class VgmFile
             0x4f => 2,
             0x50 => 2,
             >= 0x51 and <= 0x5f => 3,
+            0x92 => 6,
+            0x93 => 11,
+            0x94 => 2,
             >= 0x90 and <= 0x95 => 5,
             >= 0xa0 and <= 0xbf => 3,
             >= 0xc0 and <= 0xdf => 4,

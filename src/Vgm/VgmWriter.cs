@@ -66,6 +66,8 @@ public static class VgmWriter
         // 0x34 + 204 = 256.
         byte[] result = new byte[256 + body.Length];
         result[0] = (byte)'V'; result[1] = (byte)'g'; result[2] = (byte)'m'; result[3] = (byte)' ';
+        // The end-of-file offset is relative to its own field at 0x04.
+        WriteU32(result, 4, (uint)(result.Length - 4));
         // Version 1.61 is at least 1.51, so Parse honours the clock written at 0x74.
         WriteU32(result, 8, 0x161);
         // The total comes from the argument, then the file's total, then the last event time.
@@ -78,6 +80,11 @@ public static class VgmWriter
         }
         WriteU32(result, 52, 256 - 52);
         WriteU32(result, 0x74, (uint)Math.Round(vgm.AyClock));
+        // Players take the 0xd2 writes only with the SCC's clock set at 0x9C.
+        if (vgm.Events.Any(e => e.Kind != VgmEventKind.Psg))
+        {
+            WriteU32(result, 0x9C, (uint)Math.Round(Mixing.MsxSoundRenderer.SccClock));
+        }
         Buffer.BlockCopy(body, 0, result, 256, body.Length);
         return result;
     }

@@ -76,6 +76,24 @@ public sealed class AudioTests
     }
 
     [Fact]
+    public void ANoteReStruckInTuneAfterABentOnePlaysInTune()
+    {
+        // Period 251 is A4 a quarter semitone sharp and 254 is A4 in tune; the voice is quiet for
+        // 0.02 s between them.
+        VgmFile song = VgmFile.FromEvents(
+            [new(0, VgmEventKind.Psg, 7, 0xBE, 0), new(0, VgmEventKind.Psg, 8, 15, 0), new(0, VgmEventKind.Psg, 0, 251, 0),
+             new(8820, VgmEventKind.Psg, 8, 0, 0),
+             new(9702, VgmEventKind.Psg, 0, 254, 0), new(9702, VgmEventKind.Psg, 8, 15, 0),
+             new(18522, VgmEventKind.Psg, 8, 0, 0)],
+            22050);
+
+        TranscribedNote note = Assert.Single(VgmTranscriber.Transcribe(song));
+
+        Assert.Equal(69, note.Midi);
+        Assert.Equal((0.22, 0.0), note.Bend![^1]);
+    }
+
+    [Fact]
     public void TheReverbMixRunsFromDryToReverbAloneAndCarriesAcrossBlocks()
     {
         float[] Impulse()
@@ -121,6 +139,18 @@ public sealed class AudioTests
     }
 
     [Fact]
+    public void ASteadyLevelRendersWithoutASeamBetweenBlocks()
+    {
+        // Tone and noise off: channel A holds a steady level, which only the high-pass moves.
+        VgmFile level = VgmFile.FromEvents([new(0, VgmEventKind.Psg, 7, 0x3F, 0), new(0, VgmEventKind.Psg, 8, 15, 0)], 8820);
+
+        short[] samples = AudioExporter.Render(level, AudioProfile.Original).Samples;
+
+        // Blocks are 2048 frames long; the left side is every other sample.
+        Assert.All(Enumerable.Range(1000, 3000), i => Assert.InRange(samples[2 * i] - samples[2 * i - 2], -100, 100));
+    }
+
+    [Fact]
     public void TheAutoMixRendersTheSongWithinFullScale()
     {
         RenderedAudio audio = MsxSoundRenderer.Render(TestSongs.Tune(3), AudioProfile.Auto);
@@ -157,6 +187,37 @@ public sealed class AudioTests
 
         Assert.False(engine.IsPlaying);
         Assert.Throws<ArgumentException>(() => engine.PlaySong("missing"));
+    }
+
+    [Fact]
+    public void TheEnginePlaysAWavClipOfAnotherRateAndInTheExtensibleFormatAtItsOwnSpeed()
+    {
+        // A quarter second at 24000 Hz of a steady half-scale level, as 16-bit PCM named by the
+        // extensible format's sub-format.
+        using MemoryStream file = new();
+        using (BinaryWriter wav = new(file, System.Text.Encoding.ASCII, true))
+        {
+            wav.Write("RIFF"u8); wav.Write(4 + 48 + 8 + 12000); wav.Write("WAVE"u8);
+            wav.Write("fmt "u8); wav.Write(40); wav.Write((short)-2); wav.Write((short)1); wav.Write(24000); wav.Write(48000);
+            wav.Write((short)2); wav.Write((short)16); wav.Write((short)22); wav.Write((short)16); wav.Write(4);
+            wav.Write((short)1); wav.Write(new byte[14]);
+            wav.Write("data"u8); wav.Write(12000);
+            for (int i = 0; i < 6000; i++)
+            {
+                wav.Write((short)16384);
+            }
+        }
+
+        using MsxAudioLibrary library = new();
+        library.Manifest.Clips.Add(new MsxAudioSong { Id = "beep", Entry = "clips/beep.wav", Music = false });
+        library.AddEntry("clips/beep.wav", file.ToArray());
+        using MsxAudioEngine engine = new(library);
+        float[] buffer = new float[48000 * 2];
+
+        engine.PlaySample("beep");
+        engine.Render(buffer, 48000);
+
+        Assert.Equal(12000, buffer.Count(sample => Math.Abs(sample) > 0.3f) / 2);
     }
 
     [Fact]

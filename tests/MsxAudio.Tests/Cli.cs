@@ -17,6 +17,8 @@ internal static class Cli
         // The settings folders count only once they exist.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
+        // A settings file whose top level is no object is passed over, as a malformed one is.
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(home, "config", "MsxAudio")).FullName, "msxaudio.json"), "[]");
     }
 
     /// <summary>A new empty folder for one test's files.</summary>

@@ -116,7 +116,12 @@ public sealed class CommandTests
             FirstCaptureAt = 3,
             SecondsPerSong = 6,
             SecondsPerId = 2,
+            // The space bar is the trigger that switches to tune 2.
+            Navigation = [new KeyStep { At = 4, Type = " " }],
         }, Path("tune.json"));
+        // A recording of id 1 that an earlier run left in the work folder.
+        string recordings = Directory.CreateDirectory(System.IO.Path.Combine(MsxAudioPaths.ForGame("tune"), "vgm")).FullName;
+        File.WriteAllBytes(System.IO.Path.Combine(recordings, "id010001.vgm"), VgmWriter.Write(TestSongs.Tune(1)));
         string[] extract = ["extract", rom, "--profile", Path("tune.json"), "-o", Path("tune.msxaudio")];
 
         (int code, string output) = Cli.Run(extract);
@@ -127,6 +132,7 @@ public sealed class CommandTests
             MsxAudioSong theme = Assert.Single(library.Songs);
             Assert.Equal(("Theme", 1), (theme.Name, theme.OriginalId));
             Assert.Contains(0x100, Periods(library.LoadVgm(theme)));
+            Assert.Contains(0x080, Periods(library.LoadVgm(theme)));
             MsxAudioSong effect = Assert.Single(library.Clips);
             Assert.Equal(3, effect.OriginalId);
             Assert.Contains(0x290, Periods(library.LoadVgm(effect)));

@@ -46,6 +46,28 @@ public sealed class ExtractionTests
     }
 
     [Fact]
+    public void TheBuiltInBiosGivesEachSpriteFourAttributeBytes()
+    {
+        byte[] rom = new byte[0x4000];
+        byte[] code =
+        [
+            (byte)'A', (byte)'B', 0x04, 0x40,
+            0x3E, 0xC3, 0x32, 0x9F, 0xFD, 0x21, 0x13, 0x40, 0x22, 0xA0, 0xFD, // hook: JP 4013h
+            0xFB, 0x76, 0x18, 0xFD,                                           // EI; HALT loop
+            0x3E, 0x01, 0xCD, 0x87, 0x00,                                     // LD A,1; CALL CALATR
+            0x3E, 0x00, 0xD3, 0xA0, 0x7D, 0xD3, 0xA1, 0xC9,                   // PSG register 0 = L; RET
+        ];
+        code.CopyTo(rom, 0);
+        string path = Path.Combine(_folder, "sprites.rom");
+        File.WriteAllBytes(path, rom);
+
+        RomCaptureResult result = RomCapture.Run(new RomCaptureOptions { RomPath = path, Seconds = 1 });
+
+        // Sprite 1's attributes follow sprite 0's four bytes, at the start of the table.
+        Assert.Contains(result.Vgm.Events, e => e is { Kind: VgmEventKind.Psg, P0: 0, P1: 4 });
+    }
+
+    [Fact]
     public void KeyScriptsTakeNamesAndMatrixKeysAndDropTheRest()
     {
         List<KeyPress> presses = KeyPress.ParseScript("START@37, ,UP@40.5,junk,8:0@2,LEFT@x");
