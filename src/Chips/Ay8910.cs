@@ -13,7 +13,7 @@ public sealed class Ay8910
     /// <summary>
     /// These are the fraction bits of the per-sample step accumulator, in 8.24 fixed point.
     /// </summary>
-    private const int GetaBits = 24;
+    private const int FractionBits = 24;
     private static readonly int[] VolumeAy = BuildVolumeAy();
     // Register bit-masks.
     private static readonly byte[] RegisterMask =
@@ -98,7 +98,7 @@ public sealed class Ay8910
         SampleRate = sampleRate;
         // Clock divided by 8 * sampleRate must stay below 256, or the 8.24 value no longer fits a
         // uint.
-        _baseIncr = (uint)(clock * (1 << GetaBits) / (8 * sampleRate));
+        _baseIncr = (uint)(clock * (1 << FractionBits) / (8 * sampleRate));
     }
 
     public void Reset()
@@ -263,8 +263,8 @@ public sealed class Ay8910
     private void UpdateOutput()
     {
         _baseCount += _baseIncr;
-        int num = (int)(_baseCount >>> GetaBits);
-        _baseCount &= (1u << GetaBits) - 1;
+        int num = (int)(_baseCount >>> FractionBits);
+        _baseCount &= (1u << FractionBits) - 1;
 
         _envCount += num;
         // This is a loop, not an if, because a short envelope period can take several steps in one

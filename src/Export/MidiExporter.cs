@@ -334,18 +334,18 @@ public static class MidiExporter
 
             // Later bend and volume changes land inside the note, at least
             // 8 ticks apart.
-            if (note.Bend is { Count: > 0 } bgBend)
+            if (note.Bend is { Count: > 0 } bends)
             {
                 // Counting starts from the note's tick, so the first later change lands 8 or more
                 // ticks in. A change closer than 8 ticks to the last one sent is dropped, not
                 // delayed.
                 int sent = start;
-                foreach (var (t, st) in bgBend)
+                foreach (var (t, semitones) in bends)
                 {
                     // Because Stop > Start, stop - 1 >= start holds, which Math.Clamp needs or it
                     // throws.
                     int at = Math.Clamp(start + Ticks(t - note.Start, ticksPerSecond), start, stop - 1);
-                    int value = BendValue(st);
+                    int value = BendValue(semitones);
                     if (value != lastBend && at - sent >= 8)
                     {
                         events.Add((at, 1, PitchBend(channel, value)));
@@ -355,12 +355,12 @@ public static class MidiExporter
                 }
             }
 
-            if (note.Volume is { Count: > 1 } bgVolume)
+            if (note.Volume is { Count: > 1 } volumes)
             {
                 // The first volume point already went out as the starting expression, hence
                 // Skip(1).
                 int sent = start, lastLevel = Expression(startVolume);
-                foreach (var (t, v) in bgVolume.Skip(1))
+                foreach (var (t, v) in volumes.Skip(1))
                 {
                     int at = Math.Clamp(start + Ticks(t - note.Start, ticksPerSecond), start, stop - 1);
                     int level = Expression(v);

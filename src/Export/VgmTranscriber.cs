@@ -238,11 +238,11 @@ public static class VgmTranscriber
     /// </summary>
     internal static List<TranscribedNote> Raw(VgmFile vgm)
     {
-        byte[] r = new byte[16];
-        r[7] = 0x38;
-        byte[] latch = new byte[10];
-        int[] noteOfYm = new int[5];
-        int latchedChannel = 0;
+        byte[] psg = new byte[16];
+        psg[7] = 0x38;
+        byte[] sccRegs = new byte[10];
+        int[] sccVolume = new int[5];
+        int sccEnable = 0;
 
         // With no clock in the file a fixed default is used, so frequencies can still be worked
         // out.
@@ -270,22 +270,22 @@ public static class VgmTranscriber
                 if (e.Kind == VgmEventKind.Psg)
                 {
                     // Writes to a register index of 16 or more are ignored.
-                    if (e.P0 < r.Length)
+                    if (e.P0 < psg.Length)
                     {
-                        r[e.P0] = e.P1;
+                        psg[e.P0] = e.P1;
                     }
                 }
-                else if (e.P0 == 0x01 && e.P1 < latch.Length) latch[e.P1] = e.P2;
-                else if (e.P0 == 0x02 && e.P1 < noteOfYm.Length) noteOfYm[e.P1] = e.P2 & 0x0F;
-                else if (e.P0 == 0x03) latchedChannel = e.P2;
+                else if (e.P0 == 0x01 && e.P1 < sccRegs.Length) sccRegs[e.P1] = e.P2;
+                else if (e.P0 == 0x02 && e.P1 < sccVolume.Length) sccVolume[e.P1] = e.P2 & 0x0F;
+                else if (e.P0 == 0x03) sccEnable = e.P2;
 
                 i++;
             }
 
             for (int ch = 0; ch < 8; ch++)
             {
-                AutoMixAnalyzer.State state = AutoMixAnalyzer.StateOf(ch, r, latch, noteOfYm, latchedChannel, clock);
-                Follow(ch, state, r[6] & 0x1F, now, open, notes);
+                AutoMixAnalyzer.State state = AutoMixAnalyzer.StateOf(ch, psg, sccRegs, sccVolume, sccEnable, clock);
+                Follow(ch, state, psg[6] & 0x1F, now, open, notes);
             }
         }
 

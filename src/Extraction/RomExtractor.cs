@@ -50,7 +50,7 @@ public static class RomFile
         // one, the result is the first entry of 16,384 to 2,097,152 bytes inclusive, not the
         // largest.
         using var archive = ZipFile.OpenRead(zipPath);
-        string? biggest = null;
+        string? plausible = null;
         foreach (ZipArchiveEntry entry in archive.Entries)
         {
             // Skips macOS resource-fork entries and directory entries, which end in "/".
@@ -59,13 +59,13 @@ public static class RomFile
             string extension = Path.GetExtension(entry.FullName);
             if (Array.Exists(RomExtensions, e => e.Equals(extension, StringComparison.OrdinalIgnoreCase)))
                 return entry.FullName;
-            if (biggest == null)
+            if (plausible == null)
             {
                 long size = entry.Length;
-                if (size >= 16 * 1024 && size <= 2 * 1024 * 1024) biggest = entry.FullName;
+                if (size >= 16 * 1024 && size <= 2 * 1024 * 1024) plausible = entry.FullName;
             }
         }
-        return biggest;
+        return plausible;
     }
 
     /// <summary>

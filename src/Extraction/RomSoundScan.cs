@@ -48,7 +48,7 @@ public static class RomSoundScan
         if (routine == 0)
         {
             // Nothing was given: find the driver and its id argument by probing.
-            (ushort, int, SoundIdMode, int, List<(ushort, int)>)? discovered =
+            (ushort Address, int Bank, SoundIdMode Mode, int Score, List<(ushort Address, int Score)> Candidates)? discovered =
                 Discover(rom, mapper, options, log, (done, all) => progress?.Invoke(done * 35 / Math.Max(1, all), 100), token);
             if (discovered == null)
             {
@@ -58,10 +58,10 @@ public static class RomSoundScan
 
             (routine, bank, mode, _, candidates) = discovered.Value;
             log?.Invoke($"using {routine:X4}{(bank >= 0 ? $" (bank {bank})" : "")}, id in {mode} " +
-                        $"({discovered.Value.Item4 / 1000} distinct sounds on the probe)");
+                        $"({discovered.Value.Score / 1000} distinct sounds on the probe)");
             // The score is a thousand per distinct sound, so below 3000 means the winner played
             // only two sounds that differed from the idle game and from each other.
-            if (discovered.Value.Item4 < 3000)
+            if (discovered.Value.Score < 3000)
             {
                 log?.Invoke("warning: the sound routine could not be told apart from the game's own music: " +
                             "the list below may contain copies of it; use a profile");
@@ -693,14 +693,13 @@ public static class RomSoundScan
     /// </summary>
     internal static List<Candidate> FindCandidateList(byte[] rom, RomMapper mapper, int max)
     {
-        // flat is set for the banked mappers: their targets are tried in every bank instead of at
-        // one load address.
-        bool flat = mapper is RomMapper.Ascii8 or RomMapper.Ascii16 or RomMapper.Konami
+        // The banked mappers' targets are tried in every bank instead of at one load address.
+        bool banked = mapper is RomMapper.Ascii8 or RomMapper.Ascii16 or RomMapper.Konami
             or RomMapper.KonamiScc or RomMapper.RType;
         // Ascii16 and RType switch 16 KB banks, the others 8 KB.
         int bankSize = mapper is RomMapper.Ascii16 or RomMapper.RType ? 0x4000 : 0x2000;
         // An unbanked page-2 ROM loads at 8000, others at 4000.
-        int loadBase = !flat && Cartridge.IsPage2Rom(rom) ? 0x8000 : 0x4000;
+        int loadBase = !banked && Cartridge.IsPage2Rom(rom) ? 0x8000 : 0x4000;
 
         Dictionary<ushort, int> counts = new();
         // Stopping two short of the end keeps both address bytes inside the ROM.
@@ -723,7 +722,7 @@ public static class RomSoundScan
         {
             ushort address = pair.Key;
             int sites = pair.Value;
-            if (!flat)
+            if (!banked)
             {
                 // An unbanked ROM sits at its load address.
                 int fixedOffset = address - loadBase;
@@ -775,9 +774,9 @@ public static class RomSoundScan
             already.Add(c.Address);
         }
 
-        List<KeyValuePair<ushort, int>> inRam = new(counts);
-        inRam.Sort((a, b) => b.Value.CompareTo(a.Value));
-        foreach ((ushort address, int sites) in inRam)
+        List<KeyValuePair<ushort, int>> byCalls = new(counts);
+        byCalls.Sort((a, b) => b.Value.CompareTo(a.Value));
+        foreach ((ushort address, int sites) in byCalls)
         {
             // The cap counts the whole list, so when fewer than max sound writers were found, more
             // than ExtraCallers further routines fit.

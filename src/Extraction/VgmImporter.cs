@@ -66,7 +66,7 @@ public static class VgmImporter
             {
                 // From here on the file reports this loop as its own, so the log and AddSong below
                 // treat it like a header loop.
-                vgm.SetLoop(loop.Item1, loop.Item2);
+                vgm.SetLoop(loop.start, loop.duration);
             }
 
             log?.Invoke(
@@ -128,7 +128,7 @@ public static class VgmImporter
                     && VgmLoopFinder.Find(vgm, 4) is var found
                     && found is { } loop)
                 {
-                    vgm.SetLoop(loop.Item1, loop.Item2);
+                    vgm.SetLoop(loop.start, loop.duration);
                 }
 
                 log?.Invoke(

@@ -89,8 +89,8 @@ public static class MsxSoundRenderer
         float[] autoGains = [psgGain, psgGain, psgGain, sccGain, sccGain, sccGain, sccGain, sccGain];
         while (rendered < stopFrame)
         {
-            int frames2 = Math.Min(block, stopFrame - rendered);
-            int internalNeeded = frames2 * oversample;
+            int blockFrames = Math.Min(block, stopFrame - rendered);
+            int internalNeeded = blockFrames * oversample;
 
             // Sync chips to events, rendering contiguous blocks between register writes.
             int done = 0;
@@ -136,10 +136,10 @@ public static class MsxSoundRenderer
 
             if (autoMix is not null)
             {
-                autoMix.Process(autoChannels, internalNeeded, frames2, (float)master, autoGains, outL, outR);
-                Array.Copy(outL, 0, totalL, rendered, frames2);
-                Array.Copy(outR, 0, totalR, rendered, frames2);
-                rendered += frames2;
+                autoMix.Process(autoChannels, internalNeeded, blockFrames, (float)master, autoGains, outL, outR);
+                Array.Copy(outL, 0, totalL, rendered, blockFrames);
+                Array.Copy(outR, 0, totalR, rendered, blockFrames);
+                rendered += blockFrames;
             }
             else
             {
@@ -152,14 +152,14 @@ public static class MsxSoundRenderer
                     float a = psgBuffers[0][i] * psgGain;
                     float b = psgBuffers[1][i] * psgGain;
                     float c = psgBuffers[2][i] * psgGain;
-                    left += a * psgPan[0].Item1 + b * psgPan[1].Item1 + c * psgPan[2].Item1;
-                    right += a * psgPan[0].Item2 + b * psgPan[1].Item2 + c * psgPan[2].Item2;
+                    left += a * psgPan[0].L + b * psgPan[1].L + c * psgPan[2].L;
+                    right += a * psgPan[0].R + b * psgPan[1].R + c * psgPan[2].R;
 
                     for (int k = 0; k < 5; k++)
                     {
                         float s = sccBuffers[k][i] * sccGain;
-                        left += s * sccPan[k].Item1;
-                        right += s * sccPan[k].Item2;
+                        left += s * sccPan[k].L;
+                        right += s * sccPan[k].R;
                     }
 
                     fullL[i] = (float)(left * master);
@@ -168,10 +168,10 @@ public static class MsxSoundRenderer
 
                 // A single decimator serves the whole render, so its history carries across
                 // blocks.
-                decimator.Process(fullL, fullR, internalNeeded, outL, outR, frames2);
-                Array.Copy(outL, 0, totalL, rendered, frames2);
-                Array.Copy(outR, 0, totalR, rendered, frames2);
-                rendered += frames2;
+                decimator.Process(fullL, fullR, internalNeeded, outL, outR, blockFrames);
+                Array.Copy(outL, 0, totalL, rendered, blockFrames);
+                Array.Copy(outR, 0, totalR, rendered, blockFrames);
+                rendered += blockFrames;
             }
         }
 
@@ -262,7 +262,7 @@ public static class MsxSoundRenderer
         int mix = 0x3F;
         var sccVol = new int[5];
         int enable = 0;
-        long lastNs = 0L;
+        long lastAudibleSample = 0L;
         foreach (var e in vgm.Events)
         {
             if (e.Kind == VgmEventKind.Psg)
@@ -288,7 +288,7 @@ public static class MsxSoundRenderer
                     {
                         // The mark moves to every event handled while any channel is audible. An
                         // event that silences the last channel does not move it.
-                        lastNs = e.Sample;
+                        lastAudibleSample = e.Sample;
                     }
                 }
             }
@@ -309,14 +309,14 @@ public static class MsxSoundRenderer
                 {
                     if (((enable >> ch) & 1) != 0 && sccVol[ch] != 0)
                     {
-                        lastNs = e.Sample;
+                        lastAudibleSample = e.Sample;
                     }
                 }
             }
         }
 
         // Event positions are counted in 44100 Hz samples.
-        double end = lastNs / 44100.0 + tailSeconds;
+        double end = lastAudibleSample / 44100.0 + tailSeconds;
         // The end never goes past a positive song length.
         return Math.Min(end, vgm.TotalSeconds > 0 ? vgm.TotalSeconds : double.MaxValue);
     }
@@ -343,9 +343,9 @@ public static class MsxSoundRenderer
     private static long EventInternalFrame(long sample44100, double internalRate) =>
         (long)Math.Round(sample44100 * internalRate / 44100.0);
 
-    private static (float, float)[] BuildPan(float[] pan, int channels)
+    private static (float L, float R)[] BuildPan(float[] pan, int channels)
     {
-        var gains = new (float, float)[channels];
+        var gains = new (float L, float R)[channels];
         for (int i = 0; i < channels; i++)
         {
             // Entries missing from pan are centred, at about 0.707 on each side.
