@@ -4,7 +4,7 @@ namespace Garmetix.MsxAudio.Chips;
 /// Emulation of the Konami SCC wavetable sound chip: five channels, each
 /// playing a 32-sample waveform of signed 8-bit values.
 /// </summary>
-public sealed partial class KonamiScc
+public sealed class KonamiScc
 {
     private const int FreqBits = 16;
     private const int Channels = 5;
@@ -13,7 +13,7 @@ public sealed partial class KonamiScc
     /// Waveform memory, 32 samples per channel. Writes at 0x60 and above go
     /// to both the fourth and the fifth channel.
     /// </summary>
-    private readonly sbyte[] _wave = new sbyte[32 * 5];
+    private readonly sbyte[] _wave = new sbyte[32 * Channels];
 
     private readonly Channel[] _channels = new Channel[Channels];
     private int _test;

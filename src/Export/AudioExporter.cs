@@ -46,9 +46,7 @@ public static class AudioExporter
         short[]? pass = null;
         if (loops > 1)
         {
-            RenderedAudio repeat = MsxSoundRenderer.Render(vgm, profile, sampleRate, start, length);
-            pass = repeat.Samples;
-            _ = repeat.Frames;
+            pass = MsxSoundRenderer.Render(vgm, profile, sampleRate, start, length).Samples;
         }
 
         short[] samples = new short[headSamples + (loops - 1) * (pass != null ? pass.Length : 0)];

@@ -249,7 +249,7 @@ public static class VgmTranscriber
         double clock = vgm.AyClock > 0 ? vgm.AyClock : 1789772.5;
 
         List<TranscribedNote> notes = new();
-        Open[] open = new Open[8];
+        Open?[] open = new Open?[8];
         double now = 0;
 
         IReadOnlyList<VgmEvent> events = vgm.Events;
@@ -299,7 +299,7 @@ public static class VgmTranscriber
     }
 
     private static void Follow(int channel, AutoMixAnalyzer.State state, int noisePeriod,
-                               double now, Open[] open, List<TranscribedNote> notes)
+                               double now, Open?[] open, List<TranscribedNote> notes)
     {
         Open? current = open[channel];
 
@@ -375,7 +375,7 @@ public static class VgmTranscriber
         }
     }
 
-    private static void Close(int channel, double now, Open[] open, List<TranscribedNote> notes)
+    private static void Close(int channel, double now, Open?[] open, List<TranscribedNote> notes)
     {
         Open? note = open[channel];
         if (note == null)

@@ -1008,7 +1008,7 @@ public sealed class MiniMsx
         // Turns the T-states since the frame or Advance base into a sample offset. At 60 Hz a
         // frame is about 59,659 T-states and 735 samples, so a write 30,000 T-states in lands at
         // 30,000 × 44,100 / 3,579,545 ≈ 369.
-        double elapsed = (_tStates - _tStatesAtBase) * (long)SampleRate / CpuClock;
+        double elapsed = (_tStates - _tStatesAtBase) * SampleRate / CpuClock;
         // The clamp keeps every write inside the current frame's slot, so a main loop that runs
         // past its cycle limit cannot stamp events into the next frame.
         return _sample + Math.Clamp((int)elapsed, 0, SamplesPerFrame - 1);

@@ -112,7 +112,7 @@ public static class MsxScopeInstaller
         // Folders are tried in descending name order, so the highest-sorting tag wins. This is
         // string order, not version order: "v9" sorts above "v10".
         foreach (string folder in Directory.GetDirectories(InstallRoot)
-            .OrderByDescending(delegate(string d) { return d; }, StringComparer.OrdinalIgnoreCase))
+            .OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase))
         {
             string? found = FindExecutable(folder);
             if (found is not null)

@@ -80,7 +80,7 @@ public static class OpenMsxLocator
             // When the executable is nested, the shortest path wins, which is the shallowest
             // match.
             return Directory.EnumerateFiles(path, name, SearchOption.AllDirectories)
-                .OrderBy(delegate(string f) { return f.Length; })
+                .OrderBy(f => f.Length)
                 .FirstOrDefault();
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -98,15 +98,15 @@ public static class OpenMsxLocator
         string? env = Environment.GetEnvironmentVariable(EnvironmentVariable);
         if (!string.IsNullOrEmpty(env))
         {
-            yield return env!;
+            yield return env;
         }
 
         if (Directory.Exists(InstallRoot))
         {
             // A ".new" folder is an install still being unpacked, or one that was cut short.
             foreach (string dir in Directory.EnumerateDirectories(InstallRoot)
-                .Where(delegate(string f) { return !f.EndsWith(".new", StringComparison.Ordinal); })
-                .OrderByDescending(delegate(string f) { return f; }))
+                .Where(f => !f.EndsWith(".new", StringComparison.Ordinal))
+                .OrderByDescending(f => f))
             {
                 yield return dir;
             }

@@ -57,7 +57,7 @@ public static class OpenMsxRomExtractor
         if (!string.IsNullOrWhiteSpace(profile.RomType))
         {
             psi.ArgumentList.Add("-romtype");
-            psi.ArgumentList.Add(profile.RomType!);
+            psi.ArgumentList.Add(profile.RomType);
         }
         psi.ArgumentList.Add("-script");
         psi.ArgumentList.Add(script);

@@ -61,8 +61,7 @@ public static class VgmImporter
             // A file without a loop header may still repeat the song, so the loop is
             // looked for in the note stream instead, starting 25 seconds in.
             if (!vgm.HasLoop
-                && VgmLoopFinder.Find(vgm, 25) is var found
-                && found is { } loop)
+                && VgmLoopFinder.Find(vgm, 25) is { } loop)
             {
                 // From here on the file reports this loop as its own, so the log and AddSong below
                 // treat it like a header loop.
@@ -125,8 +124,7 @@ public static class VgmImporter
 
                 // Only used when the song should loop and the file carries no loop header.
                 if (loops && !vgm.HasLoop
-                    && VgmLoopFinder.Find(vgm, 4) is var found
-                    && found is { } loop)
+                    && VgmLoopFinder.Find(vgm, 4) is { } loop)
                 {
                     vgm.SetLoop(loop.start, loop.duration);
                 }

@@ -154,7 +154,7 @@ public static class AutoMixAnalyzer
 
         var plan = Assign(tracks, vgm.TotalSeconds);
         // The tempo comes from the raw transcription. Assign produces no tempo.
-        var tempo = MidiExporter.EstimateTempo(Export.VgmTranscriber.Raw(vgm));
+        var tempo = MidiExporter.EstimateTempo(VgmTranscriber.Raw(vgm));
         return new AutoMixPlan { Channels = plan.Channels, Bpm = tempo.Bpm, TempoConfident = tempo.Confident };
     }
 

@@ -348,7 +348,7 @@ public sealed class MsxAudioEngine : IDisposable
             // Chips render at the output rate scaled by the oversample.
             double chipRate = sampleRate * _oversample;
             _psg = new Ay8910(vgm.AyClock, chipRate);
-            _scc = new KonamiScc(1789772.5, chipRate);
+            _scc = new KonamiScc(MsxSoundRenderer.SccClock, chipRate);
             // VGM event times count 44100 Hz samples, so each chip tick advances the song position
             // by this amount. For example, 48000 Hz × 4 gives 192000 ticks/s, or about 0.2297
             // samples per tick.
@@ -505,13 +505,13 @@ public sealed class MsxAudioEngine : IDisposable
                         for (int i = 0; i < decimated; i++)
                         {
                             _outL[i] = (float)_highPassL.Process(_outL[i]);
-                            _outR[i] = (float)_highPassR!.Process(_outR![i]);
+                            _outR[i] = (float)_highPassR!.Process(_outR[i]);
                         }
                     if (_lowPassL != null)
                         for (int i = 0; i < decimated; i++)
                         {
                             _outL[i] = (float)_lowPassL.Process(_outL[i]);
-                            _outR[i] = (float)_lowPassR!.Process(_outR![i]);
+                            _outR[i] = (float)_lowPassR!.Process(_outR[i]);
                         }
                     if (_reverb != null)
                         _reverb.Process(_outL, _outR, decimated, _reverbMix);

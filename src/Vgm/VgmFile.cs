@@ -60,8 +60,7 @@ public sealed class VgmFile
                                      string name = "capture")
     {
         ArgumentNullException.ThrowIfNull(events);
-        List<VgmEvent> values = [.. events];
-        return new(name, ayClock, totalSamples, values.ToArray());
+        return new(name, ayClock, totalSamples, [.. events]);
     }
 
     public static VgmFile Parse(byte[] data, string name = "vgm")
