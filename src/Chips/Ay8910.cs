@@ -60,7 +60,7 @@ public sealed class Ay8910
     /// The envelope stays frozen until register 13 is written.
     /// </summary>
     private bool _envPause = true;
-    private bool _envFace;
+    private bool _envRising;
     private bool _envContinue;
     private bool _envAlternate;
     private bool _envHold;
@@ -124,7 +124,7 @@ public sealed class Ay8910
         _envFreq = 0;
         _envCount = 0;
         _envPause = true;
-        _envFace = false;
+        _envRising = false;
         _envContinue = false;
         _envAlternate = false;
         _envHold = false;
@@ -201,14 +201,13 @@ public sealed class Ay8910
             {
                 // Shape bits are: 3 continue, 2 attack (rising), 1 alternate, 0 hold.
                 _envContinue = (value >> 3 & 1) != 0;
-                bool face = (value >> 2 & 1) != 0;
+                _envRising = (value >> 2 & 1) != 0;
                 _envAlternate = (value >> 1 & 1) != 0;
                 _envHold = (value & 1) != 0;
-                _envFace = face;
                 // Any write to register 13, even of the same value, restarts the envelope.
                 _envPause = false;
                 _envCount = 0x10000 - _envFreq;
-                _envPtr = _envFace ? 0 : 31;
+                _envPtr = _envRising ? 0 : 31;
                 break;
             }
         }
@@ -263,17 +262,17 @@ public sealed class Ay8910
     private void UpdateOutput()
     {
         _baseCount += _baseIncr;
-        int num = (int)(_baseCount >>> FractionBits);
+        int steps = (int)(_baseCount >>> FractionBits);
         _baseCount &= (1u << FractionBits) - 1;
 
-        _envCount += num;
+        _envCount += steps;
         // This is a loop, not an if, because a short envelope period can take several steps in one
         // sample.
         while (_envCount >= 0x10000)
         {
             if (!_envPause)
             {
-                _envPtr += _envFace ? 1 : -1;
+                _envPtr += _envRising ? 1 : -1;
                 // Stepping up from 31 gives 32, and stepping down from 0 gives 63; both have bit 5
                 // set.
                 _envPtr &= 63;
@@ -289,7 +288,7 @@ public sealed class Ay8910
                     // bottom.
                     if (_envAlternate != _envHold)
                     {
-                        _envFace = !_envFace;
+                        _envRising = !_envRising;
                     }
 
                     if (_envHold)
@@ -297,7 +296,7 @@ public sealed class Ay8910
                         _envPause = true;
                     }
 
-                    _envPtr = _envFace ? 0 : 31;
+                    _envPtr = _envRising ? 0 : 31;
                 }
                 else
                 {
@@ -311,7 +310,7 @@ public sealed class Ay8910
             _envCount -= _envFreq != 0 ? _envFreq : 1;
         }
 
-        _noiseCount += num;
+        _noiseCount += steps;
         // This is an if, not a loop, so the noise shifts at most once per sample.
         if ((_noiseCount & 64) != 0)
         {
@@ -327,7 +326,7 @@ public sealed class Ay8910
         int noise = _noiseSeed & 1;
         for (int ch = 0; ch < 3; ++ch)
         {
-            _count[ch] += (uint)num;
+            _count[ch] += (uint)steps;
             // The half period is _freq chip steps: after subtracting it, the count needs that many
             // steps to set bit 12 again.
             if ((_count[ch] & 0x1000) != 0)
